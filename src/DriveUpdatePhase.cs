@@ -1,0 +1,9 @@
+namespace Controller
+{
+    public enum DriveUpdatePhase
+    {
+        Light = 0,
+
+        Heavy = 1,
+    }
+}
