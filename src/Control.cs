@@ -4,7 +4,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using AlbeLix.Helper;
-using CytaLin.Commons.Interfaces;
+using AbLog.Commons.Interfaces;
 using Controller.BackupItems;
 using Controller.Helpers;
 using Controller.Model;
@@ -17,7 +17,7 @@ namespace Controller
 {
 	public class Control
 	{
-		public static ICytaLin Log { get; private set; }
+		public static IAbLog Log { get; private set; }
 		public static bool LogInitialValues { get; private set; }
 
 		private readonly List<OptimizerItem> optimizeItems = new List<OptimizerItem>();
@@ -41,7 +41,7 @@ namespace Controller
 		/// <summary>
 		/// Initializes the model.
 		/// </summary>
-		public void Initialize(ICytaLin log, bool initializeSettings = false, string pathToBackupFile = null)
+		public void Initialize(IAbLog log, bool initializeSettings = false, string pathToBackupFile = null)
 		{
 			cancellationTokenSource = new CancellationTokenSource();
 
@@ -297,10 +297,10 @@ namespace Controller
 			{
 				new RegKey(Registry.LocalMachine, Text(1240245559), Text(1240245979), RegistryValueKind.DWord,
 					Text(1240244922), new List<object> { Text(1240244746), Text(1240245952), Text(1240244914) },
-					new List<object> { Text(1240244922) }, false, false, false, false),
+					new List<object> { Text(1240244922) }, false, false, false, Log),
 				new RegKey(Registry.LocalMachine, Text(1240245559), Text(1240245944), RegistryValueKind.DWord,
 					Text(1240244922), new List<object> { Text(1240244746), Text(1240245952), Text(1240244914) },
-					new List<object> { Text(1240244922) }, false, false, false, false)
+					new List<object> { Text(1240244922) }, false, false, false, Log)
 			};
 			var registryItem = AddRegistryItem(OptimizerItemType.Prefetch, Strings.Item_Prefetching_Name, prefetchKeys, null, null, true, true);
 

@@ -7,13 +7,14 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AbSmarty;
+using Controller.Helpers;
 using Controller.HddCheck;
 using Controller.Model.Enums;
 using LogicalDisk = Controller.SmartData.LogicalDisk;
 
 namespace Controller.SmartData
 {
-    internal static class Smart
+    internal static partial class Smart
     {
         public static List<Drive> CollectDrives(CancellationToken cancellationToken)
         {
@@ -148,7 +149,7 @@ namespace Controller.SmartData
                     string deviceID = i.DriveInfo.Name.Substring(0, 1);
                     if (d.LogicalDisks.FirstOrDefault(x => x.Name.Substring(0, 1).Equals(deviceID)) != null)
                     {
-                        if (i.DeterminedType == Hdd.HddDeterminedType.SolidState
+                        if (i.DeterminedType == Hdd.HddDeterminedType.SSD
                             || i.DeterminedType == Hdd.HddDeterminedType.Unsure)
                         {
                             d.IsSSD = true;
@@ -314,7 +315,7 @@ namespace Controller.SmartData
         private static string GetHex(SmartAttributeType type)
         {
             string hex = BitConverter.ToString(new byte[] {(byte) type}).ToLower();
-            if (!hex.StartsWith("0x"))
+            if (!hex.StartsWith("0"))
             {
                 return hex;
             }

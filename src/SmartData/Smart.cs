@@ -27,7 +27,7 @@ namespace Controller.SmartData
     /// The class keeps no fields. All state travels through arguments and the Drive objects
     /// themselves, so every call queries WMI again.
     /// </summary>
-    static class Smart
+    static partial class Smart
     {
         /// <summary>
         ///     Метод получения списка дисков <c>Drive</c> с привязанными к ним логическими дисками.

@@ -1,0 +1,8 @@
+namespace Controller
+{
+	public delegate void InitializationFinished();
+
+	public delegate void DrivesUpdated();
+
+	public delegate void ItemChangedEvent(bool state, string propertyName);
+}
