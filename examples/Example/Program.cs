@@ -6,9 +6,11 @@
  * The backup file is backup.zip in the user's folder unless it is given.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using AbLog.Commons.Interfaces;
 using Controller;
+using Controller.SmartData;
 
 namespace Example
 {
@@ -39,7 +41,7 @@ namespace Example
 			foreach (var drive in control.Drives)
 			{
 				Console.WriteLine($"{drive.Name}: interface {drive.InterfaceType}, size {drive.Size}, SSD {drive.IsSSD}, life {drive.Life}");
-				foreach (var attribute in drive.SmartAttributes)
+				foreach (var attribute in drive.SmartAttributes ?? new List<SmartAttribute>())
 				{
 					Console.WriteLine($"  SMART {attribute}");
 				}
