@@ -45,7 +45,7 @@ namespace System.Management
 			new ManagementObject(ClassName, names.ToDictionary(n => n, GetPropertyValue, StringComparer.OrdinalIgnoreCase));
 	}
 
-	public class ManagementObjectCollection : IEnumerable
+	public class ManagementObjectCollection : IEnumerable, IDisposable
 	{
 		private readonly List<ManagementObject> objects;
 
@@ -58,7 +58,11 @@ namespace System.Management
 
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-		public class ManagementObjectEnumerator : IEnumerator
+		public void Dispose()
+		{
+		}
+
+		public class ManagementObjectEnumerator : IEnumerator, IDisposable
 		{
 			private readonly List<ManagementObject> objects;
 			private int index = -1;
@@ -75,6 +79,10 @@ namespace System.Management
 			public bool MoveNext() => ++index < objects.Count;
 
 			public void Reset() => index = -1;
+
+			public void Dispose()
+			{
+			}
 		}
 	}
 

@@ -45,12 +45,25 @@ namespace Controller.Tests
 			control.UpdateDrives();
 
 			var ssd = control.Drives[0];
-			Assert.Equal(("Contoso SSD", "Serial ATA", 1000UL, @"\\.\PHYSICALDRIVE0", 1, true, 97),
-				(ssd.Name, ssd.InterfaceType, ssd.Size, ssd.DeviceID, ssd.PartitionCount, ssd.IsSSD, ssd.Life));
+			Assert.Equal(("Contoso SSD", "Serial ATA", 1000UL, "PHYSICALDRIVE0", @"SCSI\DISK&PROD_DISK0\4&1A&0&000000", 1, true, 97),
+				(ssd.Name, ssd.InterfaceType, ssd.Size, ssd.DeviceID, ssd.PNPDeviceID, ssd.PartitionCount, ssd.IsSSD, ssd.Life));
 			Assert.Equal(new List<Capability> { Capability.RandomAccess, Capability.SupportsWriting, Capability.SmartNotification }, ssd.Capabilities);
 			var hdd = control.Drives[1];
 			Assert.Equal(("Contoso HDD", 2000UL, false, -1), (hdd.Name, hdd.Size, hdd.IsSSD, hdd.Life));
 			Assert.True(control.ExistsSSD);
+		}
+
+		[Fact]
+		public void UpdateDrives_PutsEachVolumeOnItsDiskAndTellsRemovableOnes()
+		{
+			Use(Disk(0, "Disk A"), Disk(1, "Disk B").Replace(">IDE<", ">USB<"), Volume(0, "C:"), Volume(1, "E:"));
+
+			var drives = Initialized().Drives;
+
+			var fixedDisk = drives[0].LogicalDisks.Single();
+			Assert.Equal(("C:", 3, drives[0].PNPDeviceID), (fixedDisk.Name, fixedDisk.DriveType, fixedDisk.PNPDeviceID));
+			var stick = drives[1].LogicalDisks.Single();
+			Assert.Equal(("E:", 2), (stick.Name, stick.DriveType));
 		}
 
 		[Fact]

@@ -43,8 +43,8 @@ namespace Controller.HddCheck
 		public int InternalDriveIndex = -1;
 
 		public override string ToString() =>
-			($"Path: {DriveInfo.RootDirectory} DriveName: {DriveInfo.Name} Volume Name: {DriveInfo.VolumeLabel}\n"
-			 + $"Drive Type: {DriveInfo.DriveType} File Type: {DriveInfo.DriveFormat} "
+			($"Path: {DriveInfo.RootDirectory} DriveName: {DriveInfo.Name} Volume Name: {VolumeName}\n"
+			 + $"Drive Type: {DriveInfo.DriveType} File Type: {FileType} "
 			 + $"Seek: {Seek} Rotate: {Rotation} Determined Type: {DeterminedType}");
 	}
 }

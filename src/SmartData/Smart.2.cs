@@ -211,7 +211,10 @@ namespace Controller.SmartData
             {
                 throw;
             }
-            catch {}
+            catch (Exception ex)
+            {
+                Control.Log?.Error("3f50037d-d488-4143-9566-204698c41aeb", ex);
+            }
             
             try
             {
@@ -329,7 +332,7 @@ namespace Controller.SmartData
 
             try
             {
-                ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT Caption, InterfaceType, Size, DeviceID, Partitions, Capabilities FROM Win32_DiskDrive");
+                using ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT Caption, InterfaceType, Size, DeviceID, PNPDeviceID, Partitions, Capabilities FROM Win32_DiskDrive");
                 foreach (ManagementObject item in query.Get())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -400,9 +403,9 @@ namespace Controller.SmartData
 
                     try
                     {
-                        if (item["DeviceID"] != null)
+                        if (item["PNPDeviceID"] != null)
                         {
-                            it.PNPDeviceID = item["DeviceID"].ToString();
+                            it.PNPDeviceID = item["PNPDeviceID"].ToString();
                         }
                     }
                     catch(Exception ex)
@@ -420,7 +423,7 @@ namespace Controller.SmartData
                         if (item["DeviceID"] != null)
                         {
                             string raw = item["DeviceID"].ToString();
-                            Regex rx = new Regex(@"((physicaldrive\d{1,3}))");
+                            Regex rx = new Regex(@"(?i)((physicaldrive\d{1,3}))");
                             MatchCollection matches = rx.Matches(raw);
                             if (matches.Count > 0 && matches[0].Groups.Count > 0)
                             {
@@ -549,12 +552,12 @@ namespace Controller.SmartData
             {
                 if (ret.Count > 0)
                 {
-                    ManagementObjectSearcher smattrSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictData");
-                    ManagementObjectSearcher smthrSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictThresholds");
-                    ManagementObjectCollection smartAttributesCollection = smattrSearcher.Get();
-                    ManagementObjectCollection smartThresholdCollection = smthrSearcher.Get();
-                    ManagementObjectCollection.ManagementObjectEnumerator avator = smartAttributesCollection.GetEnumerator();
-                    ManagementObjectCollection.ManagementObjectEnumerator htor = smartThresholdCollection.GetEnumerator();
+                    using ManagementObjectSearcher smattrSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictData");
+                    using ManagementObjectSearcher smthrSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictThresholds");
+                    using ManagementObjectCollection smartAttributesCollection = smattrSearcher.Get();
+                    using ManagementObjectCollection smartThresholdCollection = smthrSearcher.Get();
+                    using ManagementObjectCollection.ManagementObjectEnumerator avator = smartAttributesCollection.GetEnumerator();
+                    using ManagementObjectCollection.ManagementObjectEnumerator htor = smartThresholdCollection.GetEnumerator();
 
                     while (avator.MoveNext() && htor.MoveNext())
                     {
@@ -608,7 +611,7 @@ namespace Controller.SmartData
 
             try
             {
-                ManagementObjectSearcher queryMap = new ManagementObjectSearcher("Select * From Win32_LogicalDiskToPartition");
+                using ManagementObjectSearcher queryMap = new ManagementObjectSearcher("Select * From Win32_LogicalDiskToPartition");
 
                 foreach (ManagementObject mo in queryMap.Get())
                 {
@@ -616,7 +619,7 @@ namespace Controller.SmartData
                     {
                         string dependent = mo["Dependent"].ToString();
                         string antecedent = mo["Antecedent"].ToString();
-                        Regex rx = new Regex(@"((?i)\w+(?=(""))|(?!(\""))\d+)");
+                        Regex rx = new Regex(@"""([^""]*)""");
 
                         MatchCollection mc = rx.Matches(dependent);
                         string k = null;
@@ -634,7 +637,7 @@ namespace Controller.SmartData
 
                         if (!string.IsNullOrEmpty(p) && !string.IsNullOrEmpty(k))
                         {
-                            ret.Add(p, k);
+                            ret.Add(k, p);
                         }
                     }
                     catch (Exception ex)
@@ -657,7 +660,7 @@ namespace Controller.SmartData
 
             try
             {
-                ManagementObjectSearcher queryMap = new ManagementObjectSearcher("Select * From Win32_LogicalDiskToPartition");
+                using ManagementObjectSearcher queryMap = new ManagementObjectSearcher("Select * From Win32_DiskDriveToDiskPartition");
 
                 foreach (ManagementObject mo in queryMap.Get())
                 {
@@ -665,9 +668,9 @@ namespace Controller.SmartData
                     {
                         string dependent = mo["Dependent"].ToString();
                         string antecedent = mo["Antecedent"].ToString();
-                        Regex rx = new Regex(@"((?i)\w+(?=(""))|(?!(\""))\d+)");
+                        Regex rx = new Regex(@"""([^""]*)""");
 
-                        MatchCollection mc = rx.Matches(dependent);
+                        MatchCollection mc = rx.Matches(antecedent);
                         string k = null;
                         string p = null;
                         if (mc.Count > 0 && mc[0].Groups.Count > 0)
@@ -675,7 +678,7 @@ namespace Controller.SmartData
                             k = mc[0].Groups["1"].ToString();
                         }
 
-                        mc = rx.Matches(antecedent);
+                        mc = rx.Matches(dependent);
                         if (mc.Count > 0 && mc[0].Groups.Count > 0)
                         {
                             p = mc[0].Groups["1"].ToString();
@@ -683,7 +686,7 @@ namespace Controller.SmartData
 
                         if (!string.IsNullOrEmpty(k) && !string.IsNullOrEmpty(p))
                         {
-                            Regex rx2 = new Regex(@"((physicaldrive\d{1,3}))");
+                            Regex rx2 = new Regex(@"(?i)((physicaldrive\d{1,3}))");
                             mc = rx2.Matches(k);
                             if (mc.Count > 0 && mc[0].Groups.Count > 0)
                             {
@@ -845,8 +848,9 @@ namespace Controller.SmartData
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Control.Log?.Error("6ad9db17-adc4-4ee0-979d-c73ecb4e2672", ex);
             }
 
             if (Control.LogInitialValues)
@@ -889,7 +893,7 @@ namespace Controller.SmartData
                             }
 
                             using (ManagementObjectSearcher queryDisk = new ManagementObjectSearcher(
-                                $"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{EscapeWql(oDrive["DeviceID"])}'}} " +
+                                $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{EscapeWql(oPart["DeviceID"])}'}} " +
                                 $"WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
                             {
                                 foreach (ManagementObject oDisk in queryDisk.Get().OfType<ManagementObject>())
@@ -903,13 +907,12 @@ namespace Controller.SmartData
                                         $"SELECT * FROM Win32_PhysicalMedia WHERE SerialNumber = '{EscapeWql(oDisk["SerialNumber"])}'"))
                                     {
                                         ManagementObjectCollection.ManagementObjectEnumerator rltor = queryLogicalDiskDrive.Get().GetEnumerator();
-                                        rltor.MoveNext();
-                                        ManagementObject mo = (ManagementObject) rltor.Current;
-                                        if (name.ToLowerInvariant().Equals(mo["DeviceID"].ToString().ToLowerInvariant()))
+                                        if (rltor.MoveNext()
+                                            && name.ToLowerInvariant().Equals(oDrive["DeviceID"].ToString().ToLowerInvariant()))
                                         {
-                                            if (oPart["MediaType"].ToString().ToLowerInvariant().Contains("removable")
-                                                || oPart["MediaType"].ToString().ToLowerInvariant().Contains("external") 
-                                                || oPart["InterfaceType"].ToString().ToLowerInvariant().Contains("usb"))
+                                            if (oDisk["MediaType"].ToString().ToLowerInvariant().Contains("removable")
+                                                || oDisk["MediaType"].ToString().ToLowerInvariant().Contains("external") 
+                                                || oDisk["InterfaceType"].ToString().ToLowerInvariant().Contains("usb"))
                                             {
                                                 ret = true;
                                                 break;

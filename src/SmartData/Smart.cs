@@ -808,10 +808,11 @@ namespace Controller.SmartData
                 }
 
                 //Вызов WQL-запроса о HHD-дисках
-                var smartData = new ManagementObjectSearcher(query);
+                using var smartData = new ManagementObjectSearcher(query);
+                using var smartDataRows = smartData.Get();
 
                 // обрабатываем все найденные диски
-                foreach (var queryObj in smartData.Get().Cast<ManagementObject>())
+                foreach (var queryObj in smartDataRows.Cast<ManagementObject>())
                 {
                     // A fresh Drive for each row. A property missing from the row leaves the Drive
                     // default, while a read that throws sets the explicit fallback from its catch.
@@ -1015,6 +1016,7 @@ namespace Controller.SmartData
                     }
 
                     result.Add(drive);
+                    queryObj.Dispose();
                 }
             }
             catch (System.Runtime.InteropServices.COMException comEx)
@@ -1190,12 +1192,12 @@ namespace Controller.SmartData
 
             try
             {
-                var searcher = new ManagementObjectSearcher(scope, query);
+                using var searcher = new ManagementObjectSearcher(scope, query);
                 coll = searcher.Get();
                 enumerator = coll.GetEnumerator();
 
                 // MoveNext has its own handler because WMI can fail partway through. That case
-                // returns false even though some objects were already added to data.
+                // disposes the objects already added to data and returns false.
                 while (true)
                 {
                     try
@@ -1208,6 +1210,7 @@ namespace Controller.SmartData
                     catch (ManagementException me)
                     {
                         SSDControl.Log?.InfoOnce(stateKey, StringResolver.ResolveString(114142735), me);
+                        data.ForEach(o => o.Dispose());
                         return false;
                     }
 
@@ -1224,15 +1227,16 @@ namespace Controller.SmartData
             catch (Exception e)
             {
                 // Failures other than ManagementException are logged at warning level under the
-                // same key, and the method returns false.
+                // same key, the objects already read are disposed, and the method returns false.
                 SSDControl.Log?.WarnOnce(stateKey, Resources.ResourceControllerEn
                     .Log_Smart_TryQueryManagement_Cant_read_WMI_data_, e);
+                data.ForEach(o => o.Dispose());
                 return false;
             }
             finally
             {
-                // The enumerator and collection are disposed on every path. The objects in data
-                // stay alive for the caller to dispose.
+                // The searcher, enumerator and collection are disposed on every path. After a full
+                // read the objects in data stay alive for the caller to dispose.
                 enumerator?.Dispose();
                 coll?.Dispose();
             }
@@ -1262,7 +1266,7 @@ namespace Controller.SmartData
 
             try
             {
-                var query = new ManagementObjectSearcher(StringResolver.ResolveString(114143084));
+                using var query = new ManagementObjectSearcher(StringResolver.ResolveString(114143084));
                 foreach (var baseObj in query.Get().Cast<ManagementObject>())
                 {
                     try
@@ -1324,7 +1328,7 @@ namespace Controller.SmartData
 
             try
             {
-                var query = new ManagementObjectSearcher(StringResolver.ResolveString(114142336));
+                using var query = new ManagementObjectSearcher(StringResolver.ResolveString(114142336));
                 foreach (var baseObj in query.Get().Cast<ManagementObject>())
                 {
                     try
@@ -1394,7 +1398,7 @@ namespace Controller.SmartData
 
             try
             {
-                var q = new ManagementObjectSearcher(StringResolver.ResolveString(114142710));
+                using var q = new ManagementObjectSearcher(StringResolver.ResolveString(114142710));
                 
                 foreach (var baseObj in q.Get().Cast<ManagementObject>())
                 {
@@ -1522,13 +1526,13 @@ namespace Controller.SmartData
                     logicalDisks.Add(logicalDrives);
                 }
             }
-            catch
+            catch (Exception e)
             {
-                // ignored
+                SSDControl.Log?.Error(e);
             }
 
-            // A failed query is swallowed silently and keeps the volumes read before it, so this
-            // log reports only that partial count.
+            // A failed query is logged and keeps the volumes read before it, so this log reports
+            // only that partial count.
             if (SSDControl.LogInitialValues)
             {
                 var stringLogicalDrivesList = new StringBuilder();
