@@ -32,8 +32,8 @@ namespace Controller
 		private readonly string _pathToBackupFile;
 
 		/// <summary>
-		/// Null after the parameterless constructor or after a failed load; Backup creates it when
-		/// needed.
+		/// Null after the parameterless constructor or after a failed load; Backup loads the file
+		/// again then, or creates it when there is no file.
 		/// </summary>
 		private BackupContainer Container;
 
@@ -105,7 +105,17 @@ namespace Controller
 		public bool Backup(IBackupItem item)
 		{
 			// Container can still be null here when the file existed but could not be read,
-			// because Deserialize only logs the error.
+			// because Deserialize only logs the error. The file is read again then, and while it
+			// still cannot be read nothing is written, so its records are not replaced.
+			if (Container == null && File.Exists(_pathToBackupFile))
+			{
+				Deserialize();
+				if (Container == null)
+				{
+					return false;
+				}
+			}
+
 			if (Container == null)
 			{
 				Container = new BackupContainer();
@@ -193,19 +203,27 @@ namespace Controller
 		/// <summary>
 		///     Удалить данные резервного копирования по имени
 		/// </summary>
-		public void DeleteBackup(string name)
+		/// <returns>False when the file could not be written; the record then stays.</returns>
+		public bool DeleteBackup(string name)
 		{
 			if (Container?.Items != null && Container.Items.Count > 0)
 			{
 				IBackupItem item = Container.Items.Find(n => n.Name == name);
 				if (item != null)
 				{
+					int index = Container.Items.IndexOf(item);
 					Container.Items.Remove(item);
 					// The file is rewritten only when a record was actually removed, and only the
-					// first match is removed.
-					Serialize();
+					// first match is removed. If writing fails, the record is put back in its place.
+					if (!Serialize())
+					{
+						Container.Items.Insert(index, item);
+						return false;
+					}
 				}
 			}
+
+			return true;
 		}
 
 		#endregion

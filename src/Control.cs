@@ -488,7 +488,7 @@ namespace Controller
 
 		private static void RunFsutil(string arguments)
 		{
-			var process = new Diagnostics.Process
+			using var process = new Diagnostics.Process
 			{
 				StartInfo =
 				{

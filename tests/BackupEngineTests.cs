@@ -32,6 +32,24 @@ namespace Controller.Tests
 		}
 
 		[Fact]
+		public void Backup_AfterTheFileCouldNotBeRead_KeepsItsRecords()
+		{
+			var file = TestMachine.NewFile("backup.zip");
+			new BackupEngine(null, file).Backup(new FsutilBackupItem { Name = "f", Value = "1" });
+			var readable = File.ReadAllBytes(file);
+			File.WriteAllText(file, "not a zip file");
+			var engine = new BackupEngine(null, file);
+
+			Assert.False(engine.Backup(new FsutilBackupItem { Name = "g", Value = "2" }));
+			Assert.Equal("not a zip file", File.ReadAllText(file));
+
+			File.WriteAllBytes(file, readable);
+			Assert.True(engine.Backup(new FsutilBackupItem { Name = "g", Value = "2" }));
+			var read = new BackupEngine(null, file);
+			Assert.Equal(("1", "2"), (((FsutilBackupItem)read.GetBackupItem("f")).Value, ((FsutilBackupItem)read.GetBackupItem("g")).Value));
+		}
+
+		[Fact]
 		public void Backup_WhenWritingFails_PutsTheOldFileBack()
 		{
 			var file = TestMachine.NewFile("backup.zip");
