@@ -887,7 +887,8 @@ namespace Controller.SmartData
                     {
                         foreach (ManagementObject oDrive in queryDrive.Get().OfType<ManagementObject>())
                         {
-                            if (oDrive == null)
+                            if (oDrive == null
+                                || !name.ToLowerInvariant().Equals(oDrive["DeviceID"].ToString().ToLowerInvariant()))
                             {
                                 continue;
                             }
@@ -907,8 +908,7 @@ namespace Controller.SmartData
                                         $"SELECT * FROM Win32_PhysicalMedia WHERE SerialNumber = '{EscapeWql(oDisk["SerialNumber"])}'"))
                                     {
                                         ManagementObjectCollection.ManagementObjectEnumerator rltor = queryLogicalDiskDrive.Get().GetEnumerator();
-                                        if (rltor.MoveNext()
-                                            && name.ToLowerInvariant().Equals(oDrive["DeviceID"].ToString().ToLowerInvariant()))
+                                        if (rltor.MoveNext())
                                         {
                                             if (oDisk["MediaType"].ToString().ToLowerInvariant().Contains("removable")
                                                 || oDisk["MediaType"].ToString().ToLowerInvariant().Contains("external") 
