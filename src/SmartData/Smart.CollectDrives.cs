@@ -59,37 +59,37 @@ namespace Controller.SmartData
                                 
                                 if (item.Temperature > 0)
                                 {
-                                    RemoveSmartAttribute(194, d.SmartAttributes);
-                                    d.SmartAttributes.Add(new SmartAttribute((SmartAttributeType) 194,
-                                        item.Temperature, 194, GetHex(SmartAttributeType.Temperature)));
+                                    RemoveSmartAttribute((byte) SmartAttributeType.Temperature, d.SmartAttributes);
+                                    d.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.Temperature, item.Temperature,
+                                        (byte) SmartAttributeType.Temperature, GetHex(SmartAttributeType.Temperature)));
                                 }
 
                                 if (item.DetectedPowerOnHours > 0)
                                 {
-                                    RemoveSmartAttribute(9, d.SmartAttributes);
-                                    d.SmartAttributes.Add(new SmartAttribute((SmartAttributeType) 9,
-                                        item.DetectedPowerOnHours, 9, GetHex(SmartAttributeType.PowerOnHoursPOH)));
+                                    RemoveSmartAttribute((byte) SmartAttributeType.PowerOnHoursPOH, d.SmartAttributes);
+                                    d.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.PowerOnHoursPOH, item.DetectedPowerOnHours,
+                                        (byte) SmartAttributeType.PowerOnHoursPOH, GetHex(SmartAttributeType.PowerOnHoursPOH)));
                                 }
 
                                 if (item.HostReads > 0)
                                 {
-                                    RemoveSmartAttribute(242, d.SmartAttributes);
-                                    d.SmartAttributes.Add(new SmartAttribute((SmartAttributeType) 242,
-                                        item.HostReads, 242, GetHex(SmartAttributeType.TotalLBAsRead)));
+                                    RemoveSmartAttribute((byte) SmartAttributeType.TotalLBAsRead, d.SmartAttributes);
+                                    d.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.TotalLBAsRead, item.HostReads,
+                                        (byte) SmartAttributeType.TotalLBAsRead, GetHex(SmartAttributeType.TotalLBAsRead)));
                                 }
 
                                 if (item.HostWrites > 0)
                                 {
-                                    RemoveSmartAttribute(241, d.SmartAttributes);
-                                    d.SmartAttributes.Add(new SmartAttribute((SmartAttributeType) 241,
-                                        item.HostWrites, 241, GetHex(SmartAttributeType.TotalLBAsWritten)));
+                                    RemoveSmartAttribute((byte) SmartAttributeType.TotalLBAsWritten, d.SmartAttributes);
+                                    d.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.TotalLBAsWritten, item.HostWrites,
+                                        (byte) SmartAttributeType.TotalLBAsWritten, GetHex(SmartAttributeType.TotalLBAsWritten)));
                                 }
 
                                 if (item.PowerOnCount > 0)
                                 {
-                                    RemoveSmartAttribute(12, d.SmartAttributes);
-                                    d.SmartAttributes.Add(new SmartAttribute((SmartAttributeType) 12,
-                                        (int) item.PowerOnCount, 12, GetHex(SmartAttributeType.PowerCycleCount)));
+                                    RemoveSmartAttribute((byte) SmartAttributeType.PowerCycleCount, d.SmartAttributes);
+                                    d.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.PowerCycleCount, (int) item.PowerOnCount,
+                                        (byte) SmartAttributeType.PowerCycleCount, GetHex(SmartAttributeType.PowerCycleCount)));
                                 }
                             }
                             catch (Exception oex)
@@ -142,24 +142,24 @@ namespace Controller.SmartData
                 return;
             }
 
-            foreach (Hdd i in drives)
+            foreach (Hdd hdd in drives)
             {
                 try
                 {
-                    string deviceID = i.DriveInfo.Name.Substring(0, 1);
-                    if (d.LogicalDisks.FirstOrDefault(x => x.Name.Substring(0, 1).Equals(deviceID)) != null)
+                    string driveLetter = hdd.DriveInfo.Name.Substring(0, 1);
+                    if (d.LogicalDisks.FirstOrDefault(x => x.Name.Substring(0, 1).Equals(driveLetter)) != null)
                     {
-                        if (i.DeterminedType == Hdd.HddDeterminedType.SSD
-                            || i.DeterminedType == Hdd.HddDeterminedType.Unsure)
+                        if (hdd.DeterminedType == Hdd.HddDeterminedType.SSD
+                            || hdd.DeterminedType == Hdd.HddDeterminedType.Unsure)
                         {
                             d.IsSSD = true;
-                            Control.Log?.Info($"Hard Disk {d.Name} is SSD ({i.DeterminedType}) by custom (Control) test!");
+                            Control.Log?.Info($"Hard Disk {d.Name} is SSD ({hdd.DeterminedType}) by custom (Control) test!");
                             break;
                         }
                     }
                     else
                     {
-                        Control.Log?.Info($"Hard Disk {d.Name} {i.DriveInfo?.Name} not found ({i.DeterminedType})!");
+                        Control.Log?.Info($"Hard Disk {d.Name} {hdd.DriveInfo?.Name} not found ({hdd.DeterminedType})!");
                     }
                 }
                 catch (Exception e)
@@ -182,21 +182,21 @@ namespace Controller.SmartData
                 List<LogicalDisk> tmpLogicalDisks = GetLogicalDisksByLogicalDisk();
                 if (ListHelper.HasElements(drives) && ListHelper.HasElements(tmpLogicalDisks))
                 {
-                    Dictionary<string, string> map_Partitions_to_volumes = GetMapPartitionsToLogicalVolumesByLogicalDisk();
+                    Dictionary<string, string> map_Partitions_to_disks = GetMapPartitionsToDisks();
                     Dictionary<string, string> map_Logical_volumes_to_partitions = GetMapLogicalVolumesToPartitionsByLogicalDisk();
 
                     if (map_Logical_volumes_to_partitions != null && map_Logical_volumes_to_partitions.Any() 
-                                                                  && (map_Partitions_to_volumes != null 
-                                                                      && map_Partitions_to_volumes.Any()) )
+                                                                  && (map_Partitions_to_disks != null 
+                                                                      && map_Partitions_to_disks.Any()) )
                     {
                         foreach (LogicalDisk logicalDisk in tmpLogicalDisks.Where(t =>
                                      map_Logical_volumes_to_partitions.ContainsKey(t.DeviceID)))
                         {
                             cancellationToken.ThrowIfCancellationRequested();
                             string tmpPartitionKey = map_Logical_volumes_to_partitions[logicalDisk.DeviceID];
-                            if (map_Partitions_to_volumes.ContainsKey(tmpPartitionKey))
+                            if (map_Partitions_to_disks.ContainsKey(tmpPartitionKey))
                             {
-                                Drive parentDrive = drives.Find(p => p.DeviceID == map_Partitions_to_volumes[tmpPartitionKey]);
+                                Drive parentDrive = drives.Find(p => p.DeviceID == map_Partitions_to_disks[tmpPartitionKey]);
                                 if (parentDrive != null)
                                 {
                                     logicalDisk.PNPDeviceID = parentDrive.PNPDeviceID;
@@ -359,14 +359,14 @@ namespace Controller.SmartData
                     {
                         if (item["InterfaceType"] != null)
                         {
-                            string ift = item["InterfaceType"].ToString();
+                            string interfaceType = item["InterfaceType"].ToString();
                             
-                            if (ift.Equals("1394", StringComparison.OrdinalIgnoreCase))
+                            if (interfaceType.Equals("1394", StringComparison.OrdinalIgnoreCase))
                             {
-                                ift = "IEEE 1394";
+                                interfaceType = "IEEE 1394";
                             }
 
-                            it.InterfaceType = ift;
+                            it.InterfaceType = interfaceType;
                         }
                     }
                     catch(Exception ex)
@@ -381,8 +381,7 @@ namespace Controller.SmartData
 
                     try
                     {
-                        object oSize = item["Size"];
-                        if (oSize is ulong uSize)
+                        if (item["Size"] is ulong uSize)
                         {
                             it.Size = uSize;
                         }
@@ -473,24 +472,18 @@ namespace Controller.SmartData
                     {
                         object raw = item["Capabilities"];
                         
-                        List<Capability> capArr = new List<Capability>();
+                        List<Capability> capabilities = new List<Capability>();
                         if (raw != null)
                         {
-                            ushort[] ua = (ushort[])raw;
-                            foreach (int i in ua)
+                            foreach (int i in (ushort[])raw)
                             {
                                 if (Enum.IsDefined(typeof(Capability), i))
                                 {
-                                    object capObj = Enum.ToObject(typeof(Capability), i);
-                                    if (capObj != null)
-                                    {
-                                        Capability capability = (Capability) capObj;
-                                        capArr.Add(capability);
-                                    }
+                                    capabilities.Add((Capability) i);
                                 }
                             }
 
-                            it.Capabilities = capArr;
+                            it.Capabilities = capabilities;
                         }
                     }
                     catch(Exception ex)
@@ -552,25 +545,25 @@ namespace Controller.SmartData
             {
                 if (ret.Count > 0)
                 {
-                    using ManagementObjectSearcher smattrSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictData");
-                    using ManagementObjectSearcher smthrSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictThresholds");
-                    using ManagementObjectCollection smartAttributesCollection = smattrSearcher.Get();
-                    using ManagementObjectCollection smartThresholdCollection = smthrSearcher.Get();
-                    using ManagementObjectCollection.ManagementObjectEnumerator avator = smartAttributesCollection.GetEnumerator();
-                    using ManagementObjectCollection.ManagementObjectEnumerator htor = smartThresholdCollection.GetEnumerator();
+                    using ManagementObjectSearcher smartAttributesSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictData");
+                    using ManagementObjectSearcher smartThresholdSearcher = new ManagementObjectSearcher("root\\WMI", "Select * from MSStorageDriver_FailurePredictThresholds");
+                    using ManagementObjectCollection smartAttributesCollection = smartAttributesSearcher.Get();
+                    using ManagementObjectCollection smartThresholdCollection = smartThresholdSearcher.Get();
+                    using ManagementObjectCollection.ManagementObjectEnumerator smartAttributesEnumerator = smartAttributesCollection.GetEnumerator();
+                    using ManagementObjectCollection.ManagementObjectEnumerator smartThresholdEnumerator = smartThresholdCollection.GetEnumerator();
 
-                    while (avator.MoveNext() && htor.MoveNext())
+                    while (smartAttributesEnumerator.MoveNext() && smartThresholdEnumerator.MoveNext())
                     {
                         try
                         {
                             cancellationToken.ThrowIfCancellationRequested();
-                            ManagementObject avMo = (ManagementObject) avator.Current;
-                            ManagementObject htMo = (ManagementObject) htor.Current;
-                            byte[] vendorSpecific = (byte[]) avMo.GetPropertyValue("VendorSpecific");
-                            byte[] vendorSpecificThreshold = (byte[]) htMo.GetPropertyValue("VendorSpecific");
+                            ManagementObject smartAttributesObject = (ManagementObject) smartAttributesEnumerator.Current;
+                            ManagementObject smartThresholdObject = (ManagementObject) smartThresholdEnumerator.Current;
+                            byte[] vendorSpecific = (byte[]) smartAttributesObject.GetPropertyValue("VendorSpecific");
+                            byte[] vendorSpecificThreshold = (byte[]) smartThresholdObject.GetPropertyValue("VendorSpecific");
                             List<SmartAttribute> atts =
                                 GetSmartAttributesByVendorSpecific(vendorSpecific, vendorSpecificThreshold);
-                            string instanceName = (string) avMo["InstanceName"];
+                            string instanceName = (string) smartAttributesObject["InstanceName"];
                             foreach (Drive dv in ret)
                             {
                                 string devName = dv.PNPDeviceID;
@@ -622,22 +615,22 @@ namespace Controller.SmartData
                         Regex rx = new Regex(@"""([^""]*)""");
 
                         MatchCollection mc = rx.Matches(dependent);
-                        string k = null;
-                        string p = null;
+                        string volume = null;
+                        string partition = null;
                         if (mc.Count > 0 && mc[0].Groups.Count > 0)
                         {
-                            k = mc[0].Groups["1"].ToString();
+                            volume = mc[0].Groups["1"].ToString();
                         }
 
                         mc = rx.Matches(antecedent);
                         if (mc.Count > 0 && mc[0].Groups.Count > 0)
                         {
-                            p = mc[0].Groups["1"].ToString();
+                            partition = mc[0].Groups["1"].ToString();
                         }
 
-                        if (!string.IsNullOrEmpty(p) && !string.IsNullOrEmpty(k))
+                        if (!string.IsNullOrEmpty(partition) && !string.IsNullOrEmpty(volume))
                         {
-                            ret.Add(k, p);
+                            ret.Add(volume, partition);
                         }
                     }
                     catch (Exception ex)
@@ -654,7 +647,7 @@ namespace Controller.SmartData
             return ret;
         }
 
-        private static Dictionary<string, string> GetMapPartitionsToLogicalVolumesByLogicalDisk()
+        private static Dictionary<string, string> GetMapPartitionsToDisks()
         {
             Dictionary<string, string> ret = new Dictionary<string, string>();
 
@@ -671,32 +664,32 @@ namespace Controller.SmartData
                         Regex rx = new Regex(@"""([^""]*)""");
 
                         MatchCollection mc = rx.Matches(antecedent);
-                        string k = null;
-                        string p = null;
+                        string disk = null;
+                        string partition = null;
                         if (mc.Count > 0 && mc[0].Groups.Count > 0)
                         {
-                            k = mc[0].Groups["1"].ToString();
+                            disk = mc[0].Groups["1"].ToString();
                         }
 
                         mc = rx.Matches(dependent);
                         if (mc.Count > 0 && mc[0].Groups.Count > 0)
                         {
-                            p = mc[0].Groups["1"].ToString();
+                            partition = mc[0].Groups["1"].ToString();
                         }
 
-                        if (!string.IsNullOrEmpty(k) && !string.IsNullOrEmpty(p))
+                        if (!string.IsNullOrEmpty(disk) && !string.IsNullOrEmpty(partition))
                         {
                             Regex rx2 = new Regex(@"(?i)((physicaldrive\d{1,3}))");
-                            mc = rx2.Matches(k);
+                            mc = rx2.Matches(disk);
                             if (mc.Count > 0 && mc[0].Groups.Count > 0)
                             {
-                                k = mc[0].Groups["1"].ToString();
+                                disk = mc[0].Groups["1"].ToString();
                             }
                         }
                         
-                        if (!string.IsNullOrEmpty(k) && !string.IsNullOrEmpty(p))
+                        if (!string.IsNullOrEmpty(disk) && !string.IsNullOrEmpty(partition))
                         {
-                            ret.Add(p, k);
+                            ret.Add(partition, disk);
                         }
                     }
                     catch (Exception ex)
@@ -721,15 +714,15 @@ namespace Controller.SmartData
             {
                 using (ManagementObjectSearcher query = new ManagementObjectSearcher("Select * From Win32_LogicalDisk"))
                 {
-                    foreach (ManagementObject oit in query.Get().OfType<ManagementObject>())
+                    foreach (ManagementObject item in query.Get().OfType<ManagementObject>())
                     {
                         LogicalDisk it = new LogicalDisk();
 
                         try
                         {
-                            if (oit["DeviceID"] != null)
+                            if (item["DeviceID"] != null)
                             {
-                                it.DeviceID = oit["DeviceID"].ToString();
+                                it.DeviceID = item["DeviceID"].ToString();
                             }
                             else
                             {
@@ -745,9 +738,9 @@ namespace Controller.SmartData
 
                         try
                         {
-                            if (oit["Name"] != null)
+                            if (item["Name"] != null)
                             {
-                                it.Name = oit["Name"].ToString();
+                                it.Name = item["Name"].ToString();
                             }
                         }
                         catch(Exception ex)
@@ -758,9 +751,9 @@ namespace Controller.SmartData
 
                         try
                         {
-                            if (oit["VolumeName"] != null)
+                            if (item["VolumeName"] != null)
                             {
-                                it.Label = oit["VolumeName"].ToString();
+                                it.Label = item["VolumeName"].ToString();
                             }
                         }
                         catch(Exception ex)
@@ -771,9 +764,9 @@ namespace Controller.SmartData
 
                         try
                         {
-                            if (oit["FileSystem"] != null)
+                            if (item["FileSystem"] != null)
                             {
-                                it.FileSystem = oit["FileSystem"].ToString();
+                                it.FileSystem = item["FileSystem"].ToString();
                             }
                         }
                         catch(Exception ex)
@@ -784,15 +777,12 @@ namespace Controller.SmartData
 
                         try
                         {
-                            object oSize = oit["Size"];
-
-                            if (oSize is ulong uSize)
+                            if (item["Size"] is ulong uSize)
                             {
                                 it.Size = uSize;
                             }
 
-                            object oFreeSpace = oit["FreeSpace"];
-                            if (oFreeSpace is ulong uFreeSpace)
+                            if (item["FreeSpace"] is ulong uFreeSpace)
                             {
                                 it.FreeSpace = uFreeSpace;
                             }
@@ -806,8 +796,7 @@ namespace Controller.SmartData
 
                         try
                         {
-                            int typ = oit["MediaType"] != null ? Convert.ToInt32(oit["MediaType"]) : 0;
-                            it.MediaType = typ;
+                            it.MediaType = item["MediaType"] != null ? Convert.ToInt32(item["MediaType"]) : 0;
                         }
                         catch(Exception ex)
                         {
@@ -830,7 +819,7 @@ namespace Controller.SmartData
                               *  | 5 (0x05)                  | Compact Disc                       |
                               *  | 6 (0x06)                  | RAM Disk                           |
                               **/
-                            it.DriveType = oit["DriveType"] != null ? Convert.ToInt32(oit["DriveType"]) : 0;
+                            it.DriveType = item["DriveType"] != null ? Convert.ToInt32(item["DriveType"]) : 0;
 
                             if (it.DriveType == 3 && IsRemovableDrive(it))
                             {
@@ -881,14 +870,14 @@ namespace Controller.SmartData
             {
                 foreach (ManagementObject oPart in queryPartition.Get().OfType<ManagementObject>())
                 {
-                    using (ManagementObjectSearcher queryDrive = new ManagementObjectSearcher(
+                    using (ManagementObjectSearcher queryLogicalDisk = new ManagementObjectSearcher(
                         $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{EscapeWql(oPart["DeviceID"])}'}} " +
                         $"WHERE AssocClass = Win32_LogicalDiskToPartition"))
                     {
-                        foreach (ManagementObject oDrive in queryDrive.Get().OfType<ManagementObject>())
+                        foreach (ManagementObject oLogicalDisk in queryLogicalDisk.Get().OfType<ManagementObject>())
                         {
-                            if (oDrive == null
-                                || !name.ToLowerInvariant().Equals(oDrive["DeviceID"].ToString().ToLowerInvariant()))
+                            if (oLogicalDisk == null
+                                || !name.ToLowerInvariant().Equals(oLogicalDisk["DeviceID"].ToString().ToLowerInvariant()))
                             {
                                 continue;
                             }
@@ -904,11 +893,11 @@ namespace Controller.SmartData
                                         continue;
                                     }
 
-                                    using (ManagementObjectSearcher queryLogicalDiskDrive = new ManagementObjectSearcher(
+                                    using (ManagementObjectSearcher queryPhysicalMedia = new ManagementObjectSearcher(
                                         $"SELECT * FROM Win32_PhysicalMedia WHERE SerialNumber = '{EscapeWql(oDisk["SerialNumber"])}'"))
                                     {
-                                        ManagementObjectCollection.ManagementObjectEnumerator rltor = queryLogicalDiskDrive.Get().GetEnumerator();
-                                        if (rltor.MoveNext())
+                                        ManagementObjectCollection.ManagementObjectEnumerator mediaEnumerator = queryPhysicalMedia.Get().GetEnumerator();
+                                        if (mediaEnumerator.MoveNext())
                                         {
                                             if (oDisk["MediaType"].ToString().ToLowerInvariant().Contains("removable")
                                                 || oDisk["MediaType"].ToString().ToLowerInvariant().Contains("external") 
@@ -950,7 +939,7 @@ namespace Controller.SmartData
             return list;
         }
         
-        private static SmartAttribute GetSmartAttributeByVendorSpecific(byte[] values, byte[] thresh, ref int i, int l)
+        private static SmartAttribute GetSmartAttributeByVendorSpecific(byte[] values, byte[] thresh, ref int i, int recordLength)
         {
             try
             {
@@ -966,31 +955,26 @@ namespace Controller.SmartData
                     return null;
                 }
 
-                byte b = values[i];
-                if (b == 0)
+                byte id = values[i];
+                if (id == 0)
                 {
                     return null;
                 }
 
-                item.Id = b;
-                item.HexId = Convert.ToString(b, 16);
+                item.Id = id;
+                item.HexId = Convert.ToString(id, 16);
                 item.Status = values[i + 1];
                 item.Value = values[i + 3];
                 item.Worst = values[i + 4];
                 item.RawValue1 = values[i + 5];
                 item.RawValue2 = values[i + 6];
                 item.Type = SmartAttributeType.Undefined;
-                if (Enum.IsDefined(typeof(SmartAttributeType), b))
+                if (Enum.IsDefined(typeof(SmartAttributeType), id))
                 {
-                    object bobj = Enum.ToObject(typeof(SmartAttributeType), b);
-                    if (bobj != null)
-                    {
-                        SmartAttributeType type = (SmartAttributeType) bobj;
-                        item.Type = type;
-                    }
+                    item.Type = (SmartAttributeType) id;
                 }
 
-                if (b == thresh[i])
+                if (id == thresh[i])
                 {
                     item.Threshold = thresh[i + 1];
                 }
@@ -1007,7 +991,7 @@ namespace Controller.SmartData
             }
             finally
             {
-                i += l;
+                i += recordLength;
             }
 
             return null;
