@@ -254,11 +254,11 @@ namespace Controller.SmartData
 
                                     if (di.DriveType == DriveType.Fixed)
                                     {
-                                        d.DriveType = 3;
+                                        d.DriveType = (int) DriveType.Fixed;
                                     }
                                     else if (di.DriveType == DriveType.Removable)
                                     {
-                                        d.DriveType = 2;
+                                        d.DriveType = (int) DriveType.Removable;
                                     }
 
                                     ret.Add(d);
@@ -821,10 +821,10 @@ namespace Controller.SmartData
                               **/
                             it.DriveType = item["DriveType"] != null ? Convert.ToInt32(item["DriveType"]) : 0;
 
-                            if (it.DriveType == 3 && IsRemovableDrive(it))
+                            if (it.DriveType == (int) DriveType.Fixed && IsRemovableDrive(it))
                             {
                                 Control.Log?.Info($"{it.Name} is set from local disk to removable drive.");
-                                it.DriveType = 2;
+                                it.DriveType = (int) DriveType.Removable;
                             }
                         }
                         catch(Exception ex)

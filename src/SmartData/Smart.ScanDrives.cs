@@ -435,37 +435,42 @@ namespace Controller.SmartData
                             // holding 41.
                             if (smuDisk.Temperature > 0)
                             {
-                                AddSmartAttribute(194, disk.SmartAttributes);
+                                RemoveSmartAttributeById((byte) SmartAttributeType.Temperature, disk.SmartAttributes);
                                 disk.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.Temperature,
-                                    smuDisk.Temperature, 194, HexIdByteArray(SmartAttributeType.Temperature)));
+                                    smuDisk.Temperature,
+                                    (byte) SmartAttributeType.Temperature, HexIdByteArray(SmartAttributeType.Temperature)));
                             }
 
                             if (smuDisk.DetectedPowerOnHours > 0)
                             {
-                                AddSmartAttribute(9, disk.SmartAttributes);
+                                RemoveSmartAttributeById((byte) SmartAttributeType.PowerOnHoursPOH, disk.SmartAttributes);
                                 disk.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.PowerOnHoursPOH,
-                                    smuDisk.DetectedPowerOnHours, 9, HexIdByteArray(SmartAttributeType.PowerOnHoursPOH)));
+                                    smuDisk.DetectedPowerOnHours,
+                                    (byte) SmartAttributeType.PowerOnHoursPOH, HexIdByteArray(SmartAttributeType.PowerOnHoursPOH)));
                             }
 
                             if (smuDisk.HostReads > 0)
                             {
-                                AddSmartAttribute(242, disk.SmartAttributes);
+                                RemoveSmartAttributeById((byte) SmartAttributeType.TotalLBAsRead, disk.SmartAttributes);
                                 disk.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.TotalLBAsRead,
-                                    smuDisk.HostReads, 242, HexIdByteArray(SmartAttributeType.TotalLBAsRead)));
+                                    smuDisk.HostReads,
+                                    (byte) SmartAttributeType.TotalLBAsRead, HexIdByteArray(SmartAttributeType.TotalLBAsRead)));
                             }
 
                             if (smuDisk.HostWrites > 0)
                             {
-                                AddSmartAttribute(241, disk.SmartAttributes);
+                                RemoveSmartAttributeById((byte) SmartAttributeType.TotalLBAsWritten, disk.SmartAttributes);
                                 disk.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.TotalLBAsWritten,
-                                    smuDisk.HostWrites, 241, HexIdByteArray(SmartAttributeType.TotalLBAsWritten)));
+                                    smuDisk.HostWrites,
+                                    (byte) SmartAttributeType.TotalLBAsWritten, HexIdByteArray(SmartAttributeType.TotalLBAsWritten)));
                             }
 
                             if (smuDisk.PowerOnCount > 0u)
                             {
-                                AddSmartAttribute(12, disk.SmartAttributes);
+                                RemoveSmartAttributeById((byte) SmartAttributeType.PowerCycleCount, disk.SmartAttributes);
                                 disk.SmartAttributes.Add(new SmartAttribute(SmartAttributeType.PowerCycleCount,
-                                    (int) smuDisk.PowerOnCount, 12, HexIdByteArray(SmartAttributeType.PowerCycleCount)));
+                                    (int) smuDisk.PowerOnCount,
+                                    (byte) SmartAttributeType.PowerCycleCount, HexIdByteArray(SmartAttributeType.PowerCycleCount)));
                             }
 
                             // Stops at the first matching record for this drive, so later records
@@ -736,7 +741,7 @@ namespace Controller.SmartData
         /// Removes only the first attribute whose Id equals the given byte. Later duplicates stay,
         /// and nothing happens when none match. Callers append the replacement right after.
         /// </summary>
-        private static void AddSmartAttribute(byte smartAttrId, List<SmartAttribute> attributes)
+        private static void RemoveSmartAttributeById(byte smartAttrId, List<SmartAttribute> attributes)
         {
             SmartAttribute attr = null;
 
@@ -892,8 +897,7 @@ namespace Controller.SmartData
                         // size of 0.
                         if (size is ulong)
                         {
-                            var sizeLong = (ulong) size;
-                            drive.Size = sizeLong;
+                            drive.Size = (ulong) size;
                         }
                         else
                         {
@@ -994,15 +998,9 @@ namespace Controller.SmartData
                             // throw, which leaves Capabilities null.
                             foreach (int item in (ushort[]) capabilitiesArray)
                             {
-                                var capabilityValue = item;
-                                if (Enum.IsDefined(typeof(Capability), capabilityValue))
+                                if (Enum.IsDefined(typeof(Capability), item))
                                 {
-                                    var enumCapability = Enum.ToObject(typeof(Capability), capabilityValue);
-                                    if (enumCapability != null)
-                                    {
-                                        var addEnum = (Capability) enumCapability;
-                                        capabilities.Add(addEnum);
-                                    }
+                                    capabilities.Add((Capability) item);
                                 }
                             }
 
@@ -1469,15 +1467,13 @@ namespace Controller.SmartData
                         var size = baseObj["Size"];
                         if (size is ulong)
                         {
-                            var sizeLong = (ulong) size;
-                            logicalDrives.Size = sizeLong;
+                            logicalDrives.Size = (ulong) size;
                         }
 
                         var freeSpace = baseObj[StringResolver.ResolveString(114142619)];
                         if (freeSpace is ulong)
                         {
-                            var freeSpaceLong = (ulong) freeSpace;
-                            logicalDrives.FreeSpace = freeSpaceLong;
+                            logicalDrives.FreeSpace = (ulong) freeSpace;
                         }
                     }
                     catch (Exception e)
@@ -1664,13 +1660,7 @@ namespace Controller.SmartData
                 // their bytes.
                 if (Enum.IsDefined(typeof(SmartAttributeType), smartId))
                 {
-                    var enumAttribute = Enum.ToObject(typeof(SmartAttributeType), smartId);
-
-                    if (enumAttribute != null)
-                    {
-                        var finalEnum = (SmartAttributeType) enumAttribute;
-                        sd.Type = finalEnum;
-                    }
+                    sd.Type = (SmartAttributeType) smartId;
                 }
 
                 // The threshold is taken only when the threshold record at the same offset carries
