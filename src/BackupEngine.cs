@@ -80,8 +80,7 @@ namespace Controller
 				{
 					if (zip.GetNextEntry() != null)
 					{
-						XmlSerializer xs;
-						xs = new XmlSerializer(typeof(BackupContainer));
+						var xs = new XmlSerializer(typeof(BackupContainer));
 						// Only the first zip entry is read. A null XmlResolver stops the reader
 						// from fetching external DTDs or entities.
 						b = xs.Deserialize(XmlReader.Create(zip, new XmlReaderSettings { XmlResolver = null }));
@@ -140,9 +139,8 @@ namespace Controller
 			// The old file is copied into its own directory. For example, backups\set.zip is
 			// copied to backups\set followed by the EString.Temp_old suffix, and any copy left
 			// from earlier is overwritten.
-			string path = Path.Combine(new string[] { Path.GetDirectoryName(_pathToBackupFile) });
-			string name = Path.GetFileNameWithoutExtension(_pathToBackupFile) + (EString.
-				Temp_old);
+			string path = Path.GetDirectoryName(_pathToBackupFile);
+			string name = Path.GetFileNameWithoutExtension(_pathToBackupFile) + EString.Temp_old;
 
 			string pathDirTemp = Path.Combine(path, name);
 			if (File.Exists(_pathToBackupFile))
@@ -167,7 +165,7 @@ namespace Controller
 			}
 			catch (Exception ex)
 			{
-				_log?.Error((EString.Error_Serialize), ex);
+				_log?.Error(EString.Error_Serialize, ex);
 			}
 			// If writing failed, the copy is put back over the partly written file. The copy is
 			// removed in both cases.
@@ -190,12 +188,11 @@ namespace Controller
 		/// <returns>Запись в контейнере резервных копий</returns>
 		public IBackupItem GetBackupItem(string name)
 		{
-			string name2 = name;
 			if (Container?.Items != null && Container.Items.Count > 0)
 			{
 				// Exact, case-sensitive match that returns the earliest added record with this
 				// name, or null if there is none.
-				return (Container.Items.Find(n => n.Name == name2));
+				return Container.Items.Find(n => n.Name == name);
 			}
 			return null;
 		}

@@ -25,8 +25,8 @@ namespace Controller.Helpers
 
             if (CheckShouldLog(logId, out var timesLogged))
             {
-                string id = timesLogged > 0 ? string.Format(Controller.Resources.LogIdSuppressedTimes, timesLogged) : string.Empty;
-                logMethod($"{message}{id}", ex);
+                string suffix = timesLogged > 0 ? string.Format(Controller.Resources.LogIdSuppressedTimes, timesLogged) : string.Empty;
+                logMethod($"{message}{suffix}", ex);
             }
         }
 
