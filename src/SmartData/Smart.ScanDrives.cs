@@ -1400,13 +1400,13 @@ namespace Controller.SmartData
                 
                 foreach (var baseObj in q.Get().Cast<ManagementObject>())
                 {
-                    var logicalDrives = new LogicalDisk();
+                    var logicalDisk = new LogicalDisk();
 
                     try
                     {
                         if (baseObj["DeviceId"] != null)
                         {
-                            logicalDrives.DeviceID = baseObj["DeviceId"].ToString();
+                            logicalDisk.DeviceID = baseObj["DeviceId"].ToString();
                         }
                         else
                         {
@@ -1423,41 +1423,41 @@ namespace Controller.SmartData
                     {
                         if (baseObj[StringResolver.ResolveString(114142632)] != null)
                         {
-                            logicalDrives.Name = baseObj[StringResolver.ResolveString(114142632)].ToString();
+                            logicalDisk.Name = baseObj[StringResolver.ResolveString(114142632)].ToString();
                         }
                     }
                     catch (Exception e)
                     {
                         SSDControl.Log?.Error(e);
 
-                        logicalDrives.Name = string.Empty;
+                        logicalDisk.Name = string.Empty;
                     }
 
                     try
                     {
                         if (baseObj[StringResolver.ResolveString(114142629)] != null)
                         {
-                            logicalDrives.Label = baseObj[StringResolver.ResolveString(114142629)].ToString();
+                            logicalDisk.Label = baseObj[StringResolver.ResolveString(114142629)].ToString();
                         }
                     }
                     catch (Exception e)
                     {
                         SSDControl.Log?.Error(e);
-                        logicalDrives.Label = string.Empty;
+                        logicalDisk.Label = string.Empty;
                     }
 
                     try
                     {
                         if (baseObj[StringResolver.ResolveString(114142644)] != null)
                         {
-                            logicalDrives.FileSystem = baseObj[StringResolver.ResolveString(114142644)].ToString();
+                            logicalDisk.FileSystem = baseObj[StringResolver.ResolveString(114142644)].ToString();
                         }
                     }
                     catch (Exception e)
                     {
                         SSDControl.Log?.Error(e);
 
-                        logicalDrives.FileSystem = string.Empty;
+                        logicalDisk.FileSystem = string.Empty;
                     }
 
                     try
@@ -1467,20 +1467,20 @@ namespace Controller.SmartData
                         var size = baseObj["Size"];
                         if (size is ulong)
                         {
-                            logicalDrives.Size = (ulong) size;
+                            logicalDisk.Size = (ulong) size;
                         }
 
                         var freeSpace = baseObj[StringResolver.ResolveString(114142619)];
                         if (freeSpace is ulong)
                         {
-                            logicalDrives.FreeSpace = (ulong) freeSpace;
+                            logicalDisk.FreeSpace = (ulong) freeSpace;
                         }
                     }
                     catch (Exception e)
                     {
                         SSDControl.Log?.Error(e);
-                        logicalDrives.Size = 0;
-                        logicalDrives.FreeSpace = 0;
+                        logicalDisk.Size = 0;
+                        logicalDisk.FreeSpace = 0;
                     }
 
                     try
@@ -1489,37 +1489,37 @@ namespace Controller.SmartData
                         {
                             // Both a null value and a failed conversion give 0. DriveType below
                             // follows the same rule.
-                            logicalDrives.MediaType =
+                            logicalDisk.MediaType =
                                 Convert.ToInt32(baseObj[StringResolver.ResolveString(114142571)]);
                         }
                         else
                         {
-                            logicalDrives.MediaType = 0;
+                            logicalDisk.MediaType = 0;
                         }
                     }
                     catch (Exception e)
                     {
                         SSDControl.Log?.Error(e);
-                        logicalDrives.MediaType = 0;
+                        logicalDisk.MediaType = 0;
                     }
 
                     try
                     {
                         if (baseObj[StringResolver.ResolveString(114142587)] != null)
-                            logicalDrives.DriveType =
+                            logicalDisk.DriveType =
                                 Convert.ToInt32(baseObj[StringResolver.ResolveString(114142587)]);
                         else
                         {
-                            logicalDrives.DriveType = 0;
+                            logicalDisk.DriveType = 0;
                         }
                     }
                     catch (Exception e)
                     {
                         SSDControl.Log?.Error(e);
-                        logicalDrives.DriveType = 0;
+                        logicalDisk.DriveType = 0;
                     }
 
-                    logicalDisks.Add(logicalDrives);
+                    logicalDisks.Add(logicalDisk);
                 }
             }
             catch (Exception e)
